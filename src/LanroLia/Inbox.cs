@@ -40,7 +40,7 @@ namespace KakaoFolder {
             bool mine = !File.Exists(target);
             try {
                 File.Copy(item.Path, target, overwrite);
-                if (new FileInfo(target).Length != new FileInfo(item.Path).Length || !Hash(target).SequenceEqual(Hash(item.Path))) throw new IOException("복사본이 원본과 일치하지 않습니다: " + target);
+                if (new FileInfo(target).Length != item.Length || !Hash(target).SequenceEqual(Hash(item.Path))) throw new IOException("복사본이 원본과 일치하지 않습니다: " + target);
                 File.Delete(item.Path);
                 return target;
             } catch { try { if (mine && File.Exists(target)) File.Delete(target); } catch { } throw; }
