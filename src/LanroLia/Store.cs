@@ -18,7 +18,7 @@ namespace KakaoFolder {
         static string SettingsFile { get { return Path.Combine(DataDir, "settings.xml"); } }
         static readonly XmlSerializer serializer = new XmlSerializer(typeof(Settings));
         public static Settings Load() {
-            Directory.CreateDirectory(DataDir); Directory.CreateDirectory(Inbox);
+            Directory.CreateDirectory(Inbox);
             if (!File.Exists(SettingsFile)) return new Settings();
             using (var s = File.OpenRead(SettingsFile)) return (Settings)serializer.Deserialize(s);
         }
